@@ -1,0 +1,451 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Net.NetworkInformation;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using DevExpress.XtraEditors;
+using DevExpress.XtraTab;
+using Microsoft.VisualBasic.CompilerServices;
+using RenleTro.Velvalin.Core;
+using RenleTro.Logger;
+using RenleTro.Utility;
+using RenleTro.Windows.Forms;
+using RenleTro.Zebra.BarcodeEngine;
+
+namespace GalriTec.Velvalin.UnitMaster;
+
+public partial class FrmMain
+{
+    public void RemoveOutboundTile(string title, TileItem clickedTile)
+    {
+        try
+        {
+            var itemElement = clickedTile.Elements[0];
+            object itemElement2 = clickedTile.Elements[1];
+            string xml = Conversions.ToString(NewLateBinding.LateGet(itemElement, null, "GetXml", Array.Empty<object>(), null, null, null));
+            int val = ExtractNumber(Conversions.ToString(NewLateBinding.LateGet(itemElement2, null, "GetXml", Array.Empty<object>(), null, null, null)));
+            if (Operators.CompareString(xml, "", TextCompare: false) != 0)
+            {
+                TotalOutput -= val;
+                lblUMUsed.Text = "Total Output: " + TotalOutput.ToString() + " " + mMachineCenter.OutputQuantityUnit;
+            }
+            tgOutbound.Items.Remove(clickedTile);
+            VelvalinLabel velvalinLabel = null;
+            foreach (VelvalinLabel item in PrintQueue)
+            {
+                if (Operators.CompareString(item.LabelNum, title, TextCompare: false) == 0)
+                {
+                    velvalinLabel = item;
+                }
+            }
+            PrintQueue.Remove(velvalinLabel);
+            PrintedLabelNums.Remove(title);
+            OutboundCount = checked(OutboundCount - 1);
+            if (OutboundCount > 0)
+            {
+                lblOutboundUnits.Text = "Outbound Units (" + OutboundCount + ")";
+                return;
+            }
+            lblOutboundUnits.Text = "Outbound Units";
+            lblOutboundNone.Visible = true;
+            lblUMUsed.Visible = false;
+        }
+        catch (Exception ex)
+        {
+            ProjectData.SetProjectError(ex);
+            Exception ex2 = ex;
+            AppLogger.LogMsg(LogLevel.Error, "Remove Outbound Tile: {0}", new object[] { ex2 });
+            ProjectData.ClearProjectError();
+        }
+    }
+
+    private void ShowMenuOnButtonClick(object b, EventArgs c)
+    {
+        cmsMenu.Show(btnMenu.PointToScreen(new Point(0, 0)), ToolStripDropDownDirection.AboveRight);
+    }
+
+    private void OnMenuClosed(object b, ToolStripDropDownClosedEventArgs c)
+    {
+        cbMachineCenters.Items.Clear();
+        cbMachineCenters.Items.AddRange(App.Configuration.AllowedMachineCenters.Split(','));
+        cbMachineCenters.SelectedItem = App.Configuration.MachineCenter;
+    }
+
+    private void ShowTreeViewer(object b, EventArgs c)
+    {
+        CoreMachineCenterResponse coreMachineCenterResponse = default;
+        try
+        {
+            if (isCoreConnected)
+            {
+                coreClient.MachineCenterInfo_GetAll(ref coreMachineCenterResponse);
+                cbOutputProcess.Items.Clear();
+                if ((object)coreMachineCenterResponse != null && !coreMachineCenterResponse.IsError && coreMachineCenterResponse.MachineCenterList.Count > 0)
+                {
+                    cbOutputProcess.Items.Add("");
+                    foreach (MachineCenter machineCenter in coreMachineCenterResponse.MachineCenterList)
+                    {
+                        cbOutputProcess.Items.Add(machineCenter.MachineCenter);
+                    }
+                }
+            }
+            lblCoreWaitWarning.Visible = false;
+            TabControlMain.Visible = true;
+            TabControlMain.SelectedTabPage = tbpTreeViewer;
+            btnCreateOutbound.Visible = false;
+            btnUseRemaining.Visible = false;
+            btnEndProdRun.Visible = false;
+            btnStartProductionRun.Visible = false;
+            btnExitTreeView.Visible = true;
+        }
+        catch (Exception ex)
+        {
+            ProjectData.SetProjectError(ex);
+            Exception ex2 = ex;
+            AppLogger.LogMsg(LogLevel.Error, "Select Tree View Tab: {0}", new object[] { ex2 });
+            ProjectData.ClearProjectError();
+        }
+    }
+
+    private void ExitTreeViewer(object b, EventArgs c)
+    {
+        try
+        {
+            btnExitTreeView.Visible = false;
+            if (currentState == SysState.Entry)
+            {
+                lblCoreWaitWarning.Visible = true;
+            }
+            if (currentState == SysState.Processing)
+            {
+                TabControlMain.SelectedTabPage = tbpInboundOutbound;
+                btnEndProdRun.Visible = true;
+                btnCreateOutbound.Visible = true;
+                btnUseRemaining.Visible = true;
+                btnUseRemaining.Text = $"All Available {mMachineCenter.InputQuantityUnit} In and Create Output";
+            }
+            else if (currentState == SysState.Summary)
+            {
+                TabControlMain.SelectedTabPage = tbpSummary;
+                btnStartProductionRun.Visible = true;
+            }
+            else
+            {
+                TabControlMain.Visible = false;
+                TabControlMain.SelectedTabPage = tbpInboundOutbound;
+                btnStartProductionRun.Visible = true;
+            }
+        }
+        catch (Exception ex)
+        {
+            ProjectData.SetProjectError(ex);
+            Exception ex2 = ex;
+            AppLogger.LogMsg(LogLevel.Error, "Exit Tree View Tab: {0}", new object[] { ex2 });
+            ProjectData.ClearProjectError();
+        }
+    }
+
+    private void OpenOptions(object b, EventArgs c)
+    {
+        try
+        {
+            string installedResourceCode = App.Configuration.InstalledResourceCode;
+            bool cancelled = false;
+            bool flag = CheckPasswordEntry(installedResourceCode, ref cancelled);
+            if (!flag)
+            {
+                return;
+            }
+            using (FrmOptions frmOptions = new FrmOptions(!flag, machineCenterList))
+            {
+                string printer_IP_Address = App.Configuration.Printer_IP_Address;
+                string allowedMachineCenters = App.Configuration.AllowedMachineCenters;
+                frmOptions.ShowDialog();
+                ApplySettings();
+                if (App.Configuration.BarcodeRepeaterEnabled)
+                {
+                    StartBarcodeRepeater();
+                }
+                if (Operators.CompareString(printer_IP_Address, App.Configuration.Printer_IP_Address, TextCompare: false) != 0)
+                {
+                    StopPrinter();
+                    if (LabelPrinter == null)
+                    {
+                        StartPrinter();
+                    }
+                }
+                if (Operators.CompareString(allowedMachineCenters, App.Configuration.AllowedMachineCenters, TextCompare: false) != 0)
+                {
+                    cbMachineCenters.Items.Clear();
+                    cbMachineCenters.Items.AddRange(App.Configuration.AllowedMachineCenters.Split(','));
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            ProjectData.SetProjectError(ex);
+            Exception ex2 = ex;
+            AppLogger.LogMsg(LogLevel.Error, "Show Options: {0}", new object[] { ex2 });
+            ProjectData.ClearProjectError();
+        }
+    }
+
+    private void ExitApplication(object b, EventArgs c)
+    {
+        Close();
+    }
+
+    private void UpdateStatusIndicators(object b, EventArgs c)
+    {
+        try
+        {
+            CheckCoreConnection(false);
+            if (Operators.CompareString(lblBarcodeStatus.Text, "Scanners Connected", TextCompare: false) == 0)
+            {
+                UpdateScannerStatus();
+            }
+            if (barcodeEngine.ConnectedScanners.Count == 0)
+            {
+                UpdateScannerStatus();
+            }
+            if (LabelPrinter != null)
+            {
+                if (LabelPrinter.IsConnected)
+                {
+                    if (lblPrinterStatus.BackColor != Color.Red)
+                    {
+                        lblPrinterStatus.Text = "Printer Connected";
+                        lblPrinterStatus.ForeColor = Color.Black;
+                        lblPrinterStatus.BackColor = Color.LimeGreen;
+                    }
+                }
+                else
+                {
+                    lblPrinterStatus.Text = "Disconnected";
+                    lblPrinterStatus.ForeColor = Color.White;
+                    lblPrinterStatus.BackColor = Color.Red;
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            ProjectData.SetProjectError(ex);
+            Exception ex2 = ex;
+            AppLogger.LogMsg(LogLevel.Error, "Timer Tick: {0}", new object[] { ex2 });
+            ProjectData.ClearProjectError();
+        }
+    }
+
+    protected void RestoreWindowState()
+    {
+        try
+        {
+            App.Configuration.Write();
+        }
+        catch (Exception ex)
+        {
+            ProjectData.SetProjectError(ex);
+            Exception ex2 = ex;
+            AppLogger.LogMsg(LogLevel.Error, "Saving Window State: {0}", new object[] { ex2 });
+            ProjectData.ClearProjectError();
+        }
+    }
+
+    protected void SaveWindowState()
+    {
+        try
+        {
+            if (base.WindowState == FormWindowState.Normal)
+            {
+                App.Configuration.Bounds = base.Bounds;
+            }
+            else
+            {
+                App.Configuration.Bounds = base.RestoreBounds;
+            }
+            App.Configuration.WindowState = base.WindowState;
+            App.Configuration.Previous_Time_Interval = DateTime.Now;
+            App.Configuration.Write();
+        }
+        catch (Exception ex)
+        {
+            ProjectData.SetProjectError(ex);
+            Exception ex2 = ex;
+            AppLogger.LogMsg(LogLevel.Error, "Saving Window State: {0}", new object[] { ex2 });
+            ProjectData.ClearProjectError();
+        }
+    }
+
+    protected bool CheckPasswordEntry(string EncryptedValidPassword, [Optional][DefaultParameterValue(false)] ref bool Cancelled)
+    {
+        bool result = default;
+        try
+        {
+            using FrmEnterPassword frmEnterPassword = new FrmEnterPassword();
+            if (frmEnterPassword.ShowDialog() == DialogResult.OK)
+            {
+                if (Operators.CompareString(Security.EncryptStringSHA256(frmEnterPassword.Password), EncryptedValidPassword, TextCompare: false) == 0)
+                {
+                    result = true;
+                }
+                else
+                {
+                    MessageBox.Show("Invalid Password", "Show Options", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                }
+            }
+            else
+            {
+                Cancelled = true;
+            }
+        }
+        catch (Exception ex)
+        {
+            ProjectData.SetProjectError(ex);
+            Exception ex2 = ex;
+            AppLogger.LogMsg(LogLevel.Error, "Check Password Entry: {0}", new object[] { ex2 });
+            ProjectData.ClearProjectError();
+        }
+        return result;
+    }
+
+    private bool PingHost(string ipAddress)
+    {
+        bool result = default;
+        try
+        {
+            if (new Ping().Send(ipAddress.Trim(), 5000).Status == IPStatus.Success)
+            {
+                result = true;
+            }
+            else
+            {
+                result = false;
+            }
+        }
+        catch (Exception ex)
+        {
+            ProjectData.SetProjectError(ex);
+            Exception ex2 = ex;
+            BigMessageBox.Show(ex2.Message, "ping app.Config.Printer_IP_Address Exception", MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1, (MessageBoxOptions)0);
+            ProjectData.ClearProjectError();
+        }
+
+        return result;
+    }
+
+    private bool LoadMachineCenters()
+    {
+        if (isCoreConnected)
+        {
+            CoreMachineCenterResponse result2 = null;
+            coreClient.MachineCenterInfo_GetAll(ref result2);
+            if (result2 != null && !result2.IsError && result2.MachineCenterList.Count > 0)
+            {
+                machineCenterList = result2.MachineCenterList;
+                if (Operators.CompareString(App.Configuration.MachineCenter, "", TextCompare: false) == 0)
+                {
+                    int index = new Random().Next(0, checked(machineCenterList.Count - 1));
+                    App.Configuration.MachineCenter = machineCenterList[index].MachineCenter;
+                    App.Configuration.Write();
+                }
+                foreach (MachineCenter item in machineCenterList)
+                {
+                    if (Operators.CompareString(item.MachineCenter, App.Configuration.MachineCenter, TextCompare: false) == 0)
+                    {
+                        mMachineCenter = item;
+                        break;
+                    }
+                }
+                return true;
+            }
+            BigMessageBox.Show("Unable to retrieve Machine Center Data From Core. Check Core is available.\r\n" + ((result2 != null) ? result2.ErrMsg : null), "Core is not available", MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1, (MessageBoxOptions)0);
+        }
+        return false;
+    }
+
+    private object LoadProductionRun()
+    {
+        bool flag = true;
+        CoreProductionRunMasterResponse result2 = default;
+        coreClient.ProductionRunMaster_GetByMachineCenterAndMachineID(App.Configuration.MachineCenter, App.Configuration.MachineID, ref result2);
+        if (!result2.IsError && result2.ProductionRunList != null && result2.ProductionRunList.Count > 0 && Operators.CompareString(result2.ProductionRunList[0].Status, "Complete", TextCompare: false) != 0 && Operators.CompareString(result2.ProductionRunList[0].MachineCenter, App.Configuration.MachineCenter, TextCompare: false) == 0)
+        {
+            CurrentProductionRun = result2.ProductionRunList[0];
+            lblProductionRun.Text = "Production Run: " + result2.ProductionRunList[0].ProdRun;
+            flag = false;
+        }
+        if (flag)
+        {
+            CurrentProductionRun = ((result2.ProductionRunList == null || result2.ProductionRunList.Count == 0) ? new ProductionRunMaster
+            {
+                ProdRun = "1",
+                MachineID = App.Configuration.MachineID,
+                MachineCenter = App.Configuration.MachineCenter,
+                StationName = "",
+                InboundUnits = "",
+                OutboundUnits = "",
+                OpenDate = DateTime.Now,
+                CloseDate = null,
+                Status = "New",
+                InputMaterial = 0.ToString(),
+                OutputMaterial = 0.ToString(),
+                ItemCode = "",
+                MaterialAmtRequired = 0,
+                MaterialUM = mMachineCenter.InputQuantityUnit,
+                ProductSize = "",
+                TimeStamp = DateTime.Now
+            } : new ProductionRunMaster
+            {
+                ProdRun = "P" + checked(Convert.ToInt32(Regex.Replace(result2.ProductionRunList[0].ProdRun, "P", "")) + 1).ToString(),
+                MachineID = App.Configuration.MachineID,
+                MachineCenter = App.Configuration.MachineCenter,
+                StationName = "",
+                InboundUnits = "",
+                OutboundUnits = "",
+                OpenDate = DateTime.Now,
+                CloseDate = null,
+                Status = "New",
+                InputMaterial = 0.ToString(),
+                OutputMaterial = 0.ToString(),
+                ItemCode = "",
+                MaterialAmtRequired = 0,
+                MaterialUM = mMachineCenter.InputQuantityUnit,
+                ProductSize = "",
+                TimeStamp = DateTime.Now
+            });
+            CoreResponse result3 = default;
+            coreClient.ProductionRunMaster_Insert(CurrentProductionRun, ref result3);
+            if (result3.IsError)
+            {
+                BigMessageBox.Show("Unable to insert new production run into database: Production Run: " + CurrentProductionRun.ProdRun + " Machine ID: " + App.Configuration.MachineID + "  " + result3.ErrMsg, "Database Error", MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1, (MessageBoxOptions)0);
+            }
+            else
+            {
+                lblProductionRun.Text = "Production Run: " + CurrentProductionRun.ProdRun;
+            }
+        }
+        return null;
+    }
+
+    private void ChangeState(SysState newState)
+    {
+        try
+        {
+            AppLogger.LogMsg(LogLevel.Info, "State Change to: {0}", new object[1] { newState.ToString() });
+            ActivityLogger.Log("State Change to: " + newState.ToString());
+            LogCurrentState();
+            previousState = currentState;
+            currentState = newState;
+            RunStateActions();
+        }
+        catch (Exception ex)
+        {
+            ProjectData.SetProjectError(ex);
+            Exception ex2 = ex;
+            AppLogger.LogMsg(LogLevel.Error, "Changing State: {0}", new object[] { ex2 });
+            ProjectData.ClearProjectError();
+        }
+    }
+}
