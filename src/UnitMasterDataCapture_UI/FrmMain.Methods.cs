@@ -1,18 +1,46 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
-using NorthernApex.Evermark.Core;
+using NorthernApex.Velvalin.Core;
 using NorthernApex.Logger;
+using NorthernApex.Windows.Forms;
 using NorthernApex.Windows.Forms.Keyboard;
+using NorthernApex.Zebra;
+using NorthernApex.Zebra.BarcodeEngine;
 using static GalriTec.Velvalin.UnitMaster.FrmMain;
 
 namespace GalriTec.Velvalin.UnitMaster
 {
     public partial class FrmMain
     {
+        public enum SysState { Startup, Entry, WaitingForProductionRun, Processing, Summary, Menu, Fault }
+
+        private SysState currentState, previousState;
+        private CoreClient coreClient;
+        private bool isCoreConnected;
+        private ScannerEngine barcodeEngine;
+        private PrinterControl LabelPrinter;
+        private string printerSerialNumber, printerMac;
+        private List<MachineCenter> machineCenterList;
+        private MachineCenter mMachineCenter;
+        private ProductionRunMaster CurrentProductionRun;
+        private List<NorthernApex.Velvalin.Core.UnitMaster> UnitMasters;
+        private List<string> PrintedLabelNums;
+        private readonly List<VelvalinLabel> PrintQueue = new List<VelvalinLabel>();
+        private int InboundCount, OutboundCount, MaterialAmtLeft, CurrentLabelNum;
+        private double TotalInput, TotalOutput;
+        private DateTime productionStartTime;
+        private bool suppressOutboundClick;
+        // WebProd Mx fields
+        private string mGrade, mSpecies, mThickness, mWidth, mWorkCenter, mVendor, mCountedBy, mNumOfFill, mPieces, mFill, mItemCode, mAvgLength, mLF, mBF, mPly, mCap, mLengths, mInput;
+
         #region Loading
         private void RunStateActions()
         {
@@ -414,7 +442,7 @@ namespace GalriTec.Velvalin.UnitMaster
         private void AddScannedUnit(string barcode)
         {
             CoreUnitMasterResponse response;
-            NorthernApex.Evermark.Core.UnitMaster unit;
+            NorthernApex.Velvalin.Core.UnitMaster unit;
 
             try
             {
@@ -473,7 +501,7 @@ namespace GalriTec.Velvalin.UnitMaster
                                     if (frm.UserInput != null)
                                     {
                                         // save the unknown inbound to the db and add it to the list
-                                        NorthernApex.Evermark.Core.UnitMaster um = new NorthernApex.Evermark.Core.UnitMaster(CurrentProductionRun.ProdRun, Conversions.ToLong(barcode), Conversions.ToLong(barcode), 0m, "", 0, mMachineCenter.InputQuantityUnit, "", 0, mMachineCenter.MachineCenter, "", "");
+                                        NorthernApex.Velvalin.Core.UnitMaster um = new NorthernApex.Velvalin.Core.UnitMaster(CurrentProductionRun.ProdRun, Conversions.ToLong(barcode), Conversions.ToLong(barcode), 0m, "", 0, mMachineCenter.InputQuantityUnit, "", 0, mMachineCenter.MachineCenter, "", "");
                                         CoreResponse r = null;
                                         var saveSucess = coreClient.UnitMaster_Insert(um, ref r);
                                         if (saveSucess == true)
@@ -504,6 +532,184 @@ namespace GalriTec.Velvalin.UnitMaster
             {
                 AppLogger.LogMsg(LogLevel.ERROR, "FrmMain: VerifyNumInDataSet", ex);
             }
+        }
+        #endregion
+
+        #region Core, scanners and settings
+        private void StartCoreConnection()
+        {
+            coreClient = new CoreClient(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, App.Configuration.CoreConnection));
+            tmrStatus.Start();
+        }
+
+        private void CheckCoreConnection(bool logResult)
+        {
+            CoreMachineCenterResponse response = null;
+            isCoreConnected = coreClient != null && coreClient.MachineCenterInfo_GetAll(ref response);
+            if (logResult)
+            {
+                AppLogger.LogMsg(LogLevel.Info, "Core connected: {0} {1}", isCoreConnected, response?.ErrMsg);
+            }
+            if (isCoreConnected && currentState == SysState.Startup)
+            {
+                ChangeState(SysState.WaitingForProductionRun);
+            }
+        }
+
+        private void InitializeControls()
+        {
+            ApplySettings();
+            barcodeEngine = new ScannerEngine();
+            barcodeEngine.BarcodeRead += barcode => { if (!IsDisposed) BeginInvoke(new Action<string>(HandleScannedUnit), barcode); };
+            barcodeEngine.ScannersChanged += () => { if (!IsDisposed) BeginInvoke(new Action(UpdateScannerStatus)); };
+            if (App.Configuration.BarcodeRepeaterEnabled)
+            {
+                StartBarcodeRepeater();
+            }
+            UpdateScannerStatus();
+            barcodeEngine.Start();
+        }
+
+        private void StartBarcodeRepeater()
+        {
+            barcodeEngine.StartRepeater();
+        }
+
+        private void UpdateScannerStatus()
+        {
+            bool connected = barcodeEngine.ConnectedScanners.Count > 0;
+            lblBarcodeStatus.Text = connected ? "Scanners Connected" : "No Scanners";
+            lblBarcodeStatus.ForeColor = connected ? Color.Black : Color.White;
+            lblBarcodeStatus.BackColor = connected ? Color.LimeGreen : Color.Red;
+        }
+
+        private void ShowPrinterInfo(string info)
+        {
+            toolTip.SetToolTip(lblPrinterStatus, "Printer S/N: " + info);
+            ActivityLogger.Log("Printer S/N: " + info);
+        }
+
+        private void ApplySettings()
+        {
+            cbMachineCenters.Items.Clear();
+            cbMachineCenters.Items.AddRange(App.Configuration.AllowedMachineCenters.Split(','));
+            cbMachineCenters.SelectedItem = App.Configuration.MachineCenter;
+            mMachineCenter = machineCenterList?.Find(item => item.MachineCenter == App.Configuration.MachineCenter) ?? mMachineCenter;
+        }
+
+        private void StopStatusTimer()
+        {
+            tmrStatus.Stop();
+        }
+
+        private void StopUnitMasterTimer()
+        {
+            tmrUnitMaster.Stop();
+        }
+
+        private void StopProductionRunTimer()
+        {
+            tmrProductionRun.Stop();
+        }
+        #endregion
+
+        #region Production run and units
+        private void StartProductionRun(object sender, EventArgs e)
+        {
+            ChangeState(SysState.Processing);
+        }
+
+        private void EndProductionRun(object sender, EventArgs e)
+        {
+            CurrentProductionRun.Status = "Complete";
+            CurrentProductionRun.CloseDate = DateTime.Now;
+            CurrentProductionRun.InputMaterial = TotalInput.ToString();
+            CurrentProductionRun.OutputMaterial = TotalOutput.ToString();
+            CurrentProductionRun.TimeStamp = DateTime.Now;
+            CoreResponse response = null;
+            if (!coreClient.ProductionRunMaster_Update(CurrentProductionRun, ref response))
+            {
+                BigMessageBox.Show("Production Run " + CurrentProductionRun.ProdRun + " could not be completed." + Constants.vbCrLf + response.ErrMsg, "End Production Run", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            ChangeState(SysState.Summary);
+        }
+
+        private void HandleInboundTileClick(object sender, DevExpress.XtraEditors.TileItemEventArgs e)
+        {
+            string title = e.Item.Elements[0].Text;
+            if (BigMessageBox.Show("Remove inbound unit " + title + "?", "Remove Inbound Unit", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+            {
+                RemoveInboundTile(title, e.Item);
+            }
+        }
+
+        private VelvalinLabel NewOutboundLabel()
+        {
+            return new VelvalinLabel { Direction = "OUT", Species = mSpecies, Grade = mGrade, Thickness = mThickness, Width = mWidth, Vendor = mVendor };
+        }
+
+        // The label's quantity in the unit that printing it consumes.
+        private string OutputQuantity(VelvalinLabel label)
+        {
+            return mMachineCenter.OutputQuantityUnit == "MBF" ? label.BF : label.LF;
+        }
+
+        private void CreateOutbound(object sender, EventArgs e)
+        {
+            VelvalinLabel label = NewOutboundLabel();
+            using (FrmTicket ticket = new FrmTicket(this, label, Bypass: false, PerformDataLoad: false, EditMode: true, null, suppressOutboundClick))
+            {
+                if (ticket.ShowDialog() == DialogResult.OK)
+                {
+                    AddOutboundTile(OutputQuantity(label) + " " + mMachineCenter.OutputQuantityUnit, label);
+                }
+            }
+        }
+
+        private void UseRemaining(object sender, EventArgs e)
+        {
+            VelvalinLabel label = NewOutboundLabel();
+            label.LF = label.BF = MaterialAmtLeft.ToString();
+            AddOutboundTile(MaterialAmtLeft + " " + mMachineCenter.OutputQuantityUnit, label);
+        }
+
+        // On resume, shows a ticket printed in the paused run as a printed outbound tile.
+        private void BackStepOutboundTicketForClosedProdRun(string labelNum)
+        {
+            CoreTicketLogResponse response = null;
+            coreClient.TicketLog_GetByLabelNum(labelNum.PadLeft(6, '0'), ref response);
+            if (response.IsError || response.TicketResponse == null)
+            {
+                AppLogger.LogMsg(LogLevel.Warning, "Printed ticket {0} not found: {1}", labelNum, response.ErrMsg);
+                return;
+            }
+            PrintedLabelNums.Add(response.TicketResponse.LabelNum);
+            AddOutboundTile(OutputQuantity(response.TicketResponse) + " " + mMachineCenter.OutputQuantityUnit, response.TicketResponse, true);
+        }
+
+        private static bool IsFiveOrSixDigitNumber(string barcode)
+        {
+            return Regex.IsMatch(barcode ?? "", "^[0-9]{5,6}$");
+        }
+
+        private static string GetPercentageString(int part, int whole)
+        {
+            return whole == 0 ? "0%" : Math.Round(100.0 * part / whole, 1) + "%";
+        }
+
+        // The ZPL of a ticket: its label number as a Code 128 barcode, then its fields.
+        private string BuildEvermarkLabel(VelvalinLabel label)
+        {
+            var zpl = new StringBuilder("^XA^CI28\n");
+            zpl.AppendFormat("^FO40,30^BY3^BCN,120,Y,N,N^FD{0}^FS\n", label.LabelNum);
+            int y = 200;
+            foreach (var (name, value) in new[] { ("Species", label.Species), ("Grade", label.Grade), ("Thickness", label.Thickness), ("Width", label.Width), ("Vendor", label.Vendor), ("LF", label.LF), ("BF", label.BF) })
+            {
+                zpl.AppendFormat("^FO40,{0}^A0N,36,36^FD{1}: {2}^FS\n", y, name, value);
+                y += 45;
+            }
+            return zpl.Append("^XZ\n").ToString();
         }
         #endregion
     }

@@ -8,11 +8,11 @@ using System.Windows.Forms;
 using DevExpress.XtraEditors;
 using DevExpress.XtraTab;
 using Microsoft.VisualBasic.CompilerServices;
-using RenleTro.Velvalin.Core;
-using RenleTro.Logger;
-using RenleTro.Utility;
-using RenleTro.Windows.Forms;
-using RenleTro.Zebra.BarcodeEngine;
+using NorthernApex.Velvalin.Core;
+using NorthernApex.Logger;
+using NorthernApex.Utility;
+using NorthernApex.Windows.Forms;
+using NorthernApex.Zebra.BarcodeEngine;
 
 namespace GalriTec.Velvalin.UnitMaster;
 

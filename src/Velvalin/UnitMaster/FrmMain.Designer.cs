@@ -1,8 +1,8 @@
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
-using RenleTro.Evermark.Core;
-using RenleTro.Logger;
-using RenleTro.Windows.Forms;
+using NorthernApex.Velvalin.Core;
+using NorthernApex.Logger;
+using NorthernApex.Windows.Forms;
 using System;
 using System.CodeDom.Compiler;
 using System.Collections.Generic;
@@ -15,6 +15,127 @@ namespace GalriTec.Velvalin.UnitMaster
 {
 	public partial class FrmMain : Form
 	{
+		private System.ComponentModel.IContainer components;
+		private Label lblProductionRun, lblMachineCenter, lblBarcodeStatus, lblPrinterStatus, lblCoreWaitWarning;
+		private Label lblInboundUnits, lblInboundNone, lblUMAvailable, lblPrevScanUnit, lblOutboundUnits, lblOutboundNone, lblUMUsed, lblSummary;
+		private ComboBox cbMachineCenters, cbOutputProcess;
+		private TextBox txTicketNum;
+		private Button btnMenu, btnStartProductionRun, btnCreateOutbound, btnUseRemaining, btnEndProdRun, btnExitTreeView;
+		private DevExpress.XtraTab.XtraTabControl TabControlMain;
+		private DevExpress.XtraTab.XtraTabPage tbpInboundOutbound, tbpSummary, tbpTreeViewer;
+		private DevExpress.XtraEditors.TileControl tcInbound, tcOutbound;
+		private DevExpress.XtraEditors.TileGroup tgInbound, tgOutbound;
+		private DataGridView dgvSummary;
+		private ContextMenuStrip cmsMenu;
+		private Timer tmrStatus, tmrUnitMaster, tmrProductionRun;
+		private ToolTip toolTip;
+
+		public FrmMain()
+		{
+			InitializeComponent();
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+			{
+				components?.Dispose();
+				barcodeEngine?.Stop();
+			}
+			base.Dispose(disposing);
+		}
+
+		private void InitializeComponent()
+		{
+			components = new System.ComponentModel.Container();
+			Font = new Font("Lucida Sans Unicode", 11f);
+			Text = "Unit Master";
+			ClientSize = new Size(1024, 700);
+			Label TopLabel(string text) => new Label { Text = text, Dock = DockStyle.Top, Height = 28, TextAlign = ContentAlignment.MiddleLeft };
+			Button BarButton(string text) => new Button { Text = text, Size = new Size(230, 55), Visible = false };
+
+			lblProductionRun = new Label { Text = "Production Run:", AutoSize = true, Location = new Point(8, 14) };
+			lblMachineCenter = new Label { Text = "Machine Center:", AutoSize = true, Location = new Point(250, 14), Visible = false };
+			cbMachineCenters = new ComboBox { Location = new Point(390, 10), Width = 170, DropDownStyle = ComboBoxStyle.DropDownList, Visible = false };
+			lblBarcodeStatus = new Label { Text = "No Scanners", TextAlign = ContentAlignment.MiddleCenter, Location = new Point(570, 8), Size = new Size(170, 34) };
+			lblPrinterStatus = new Label { Text = "Printer: Initializing", TextAlign = ContentAlignment.MiddleCenter, Location = new Point(745, 8), Size = new Size(180, 34), BackColor = Color.Yellow };
+			btnMenu = new Button { Text = "Menu", Dock = DockStyle.Right, Width = 90 };
+			var topPanel = new Panel { Dock = DockStyle.Top, Height = 50 };
+			topPanel.Controls.AddRange(new Control[] { lblProductionRun, lblMachineCenter, cbMachineCenters, lblBarcodeStatus, lblPrinterStatus, btnMenu });
+
+			btnStartProductionRun = BarButton("Start Production");
+			btnCreateOutbound = BarButton("Create Outbound");
+			btnUseRemaining = BarButton("Use Remaining");
+			btnEndProdRun = BarButton("End Production Run");
+			btnExitTreeView = BarButton("Exit Tree Viewer");
+			var bottomPanel = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 65 };
+			bottomPanel.Controls.AddRange(new Control[] { btnStartProductionRun, btnCreateOutbound, btnUseRemaining, btnEndProdRun, btnExitTreeView });
+
+			lblCoreWaitWarning = new Label { Text = "Waiting for Core...", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, Font = new Font("Lucida Sans Unicode", 24f), ForeColor = Color.DarkRed };
+
+			tgInbound = new DevExpress.XtraEditors.TileGroup();
+			tgOutbound = new DevExpress.XtraEditors.TileGroup();
+			tcInbound = new DevExpress.XtraEditors.TileControl { Dock = DockStyle.Fill };
+			tcOutbound = new DevExpress.XtraEditors.TileControl { Dock = DockStyle.Fill };
+			tcInbound.Groups.Add(tgInbound);
+			tcOutbound.Groups.Add(tgOutbound);
+			lblInboundUnits = TopLabel("Inbound Units");
+			lblInboundNone = TopLabel("No inbound units.");
+			lblUMAvailable = TopLabel("");
+			lblPrevScanUnit = TopLabel("");
+			lblOutboundUnits = TopLabel("Outbound Units");
+			lblOutboundNone = TopLabel("No outbound units.");
+			lblUMUsed = TopLabel("");
+			var inboundPanel = new Panel { Dock = DockStyle.Fill };
+			inboundPanel.Controls.AddRange(new Control[] { tcInbound, lblPrevScanUnit, lblUMAvailable, lblInboundNone, lblInboundUnits });
+			var outboundPanel = new Panel { Dock = DockStyle.Fill };
+			outboundPanel.Controls.AddRange(new Control[] { tcOutbound, lblUMUsed, lblOutboundNone, lblOutboundUnits });
+			var unitsTable = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1 };
+			unitsTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50f));
+			unitsTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50f));
+			unitsTable.Controls.Add(inboundPanel, 0, 0);
+			unitsTable.Controls.Add(outboundPanel, 1, 0);
+			tbpInboundOutbound = new DevExpress.XtraTab.XtraTabPage { Text = "Inbound / Outbound" };
+			tbpInboundOutbound.Controls.Add(unitsTable);
+
+			lblSummary = TopLabel("Production Run Summary");
+			dgvSummary = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, RowHeadersVisible = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
+			dgvSummary.Columns.Add("colItem", "Item");
+			dgvSummary.Columns.Add("colValue", "Value");
+			tbpSummary = new DevExpress.XtraTab.XtraTabPage { Text = "Summary" };
+			tbpSummary.Controls.AddRange(new Control[] { dgvSummary, lblSummary });
+
+			cbOutputProcess = new ComboBox { Location = new Point(180, 20), Width = 250, DropDownStyle = ComboBoxStyle.DropDownList };
+			txTicketNum = new TextBox { Location = new Point(180, 65), Width = 250 };
+			tbpTreeViewer = new DevExpress.XtraTab.XtraTabPage { Text = "Tree Viewer" };
+			tbpTreeViewer.Controls.AddRange(new Control[] { new Label { Text = "Output process:", Location = new Point(20, 24), AutoSize = true }, cbOutputProcess, new Label { Text = "Ticket #:", Location = new Point(20, 68), AutoSize = true }, txTicketNum });
+
+			TabControlMain = new DevExpress.XtraTab.XtraTabControl { Dock = DockStyle.Fill, Visible = false };
+			TabControlMain.TabPages.AddRange(new TabPage[] { tbpInboundOutbound, tbpSummary, tbpTreeViewer });
+
+			cmsMenu = new ContextMenuStrip(components);
+			cmsMenu.Items.Add("Tree Viewer", null, ShowTreeViewer);
+			cmsMenu.Items.Add("Options", null, OpenOptions);
+			cmsMenu.Items.Add("Exit", null, ExitApplication);
+			cmsMenu.Closed += OnMenuClosed;
+			btnMenu.Click += ShowMenuOnButtonClick;
+			btnExitTreeView.Click += ExitTreeViewer;
+			btnStartProductionRun.Click += StartProductionRun;
+			btnEndProdRun.Click += EndProductionRun;
+			btnCreateOutbound.Click += CreateOutbound;
+			btnUseRemaining.Click += UseRemaining;
+			tcOutbound.ItemClick += HandleTileItemClick;
+			tcInbound.ItemClick += HandleInboundTileClick;
+
+			tmrStatus = new Timer(components) { Interval = 1000 };
+			tmrStatus.Tick += UpdateStatusIndicators;
+			tmrUnitMaster = new Timer(components);
+			tmrProductionRun = new Timer(components);
+			toolTip = new ToolTip(components);
+
+			Controls.AddRange(new Control[] { TabControlMain, lblCoreWaitWarning, bottomPanel, topPanel });
+		}
+
 		private void HandleTileItemClick(object sender, DevExpress.XtraEditors.TileItemEventArgs e)
 		{
 			try
@@ -23,8 +144,8 @@ namespace GalriTec.Velvalin.UnitMaster
 				DevExpress.XtraEditors.TileItem item = e.Item;
 				string labelNum = item.Elements[0].Text;
 				string labelTime = item.Elements[1].Text;
-				Dictionary<EvermarkLabel, EvermarkLabel> labelChanges = new Dictionary<EvermarkLabel, EvermarkLabel>();
-				foreach (EvermarkLabel label in PrintQueue)
+				Dictionary<VelvalinLabel, VelvalinLabel> labelChanges = new Dictionary<VelvalinLabel, VelvalinLabel>();
+				foreach (VelvalinLabel label in PrintQueue)
 				{
 					if ((object)label == item.Tag)
 					{
@@ -97,7 +218,7 @@ namespace GalriTec.Velvalin.UnitMaster
 									UnusedMaterialAmt = 0;
 								}
 								var newUMOut =
-									new RenleTro.Evermark.Core.UnitMaster(CurrentProductionRun.ProdRun, Conversions.ToLong(label.LabelNum),
+									new NorthernApex.Velvalin.Core.UnitMaster(CurrentProductionRun.ProdRun, Conversions.ToLong(label.LabelNum),
 										Conversions.ToLong(label.LabelNum), 0M, "", UnusedMaterialAmt,
 										mMachineCenter.InputQuantityUnit, "", 0, mMachineCenter.MachineCenter,
 										"", "");
@@ -110,12 +231,12 @@ namespace GalriTec.Velvalin.UnitMaster
 								}
 
 								int remainingAmt = ExtractNumber(labelTime);
-								foreach (RenleTro.Evermark.Core.UnitMaster usableInboundUnit in UnitMasters)
+								foreach (NorthernApex.Velvalin.Core.UnitMaster usableInboundUnit in UnitMasters)
 								{
 									if (usableInboundUnit.UnusedMaterialAmt > 0)
 									{
 										var newUMIn =
-											new RenleTro.Evermark.Core.UnitMaster(CurrentProductionRun.ProdRun,
+											new NorthernApex.Velvalin.Core.UnitMaster(CurrentProductionRun.ProdRun,
 												Conversions.ToLong(usableInboundUnit.InboundUnit),
 												Conversions.ToLong(label.LabelNum), 0M, "", 0,
 												mMachineCenter.InputQuantityUnit, "", 0,
@@ -195,7 +316,7 @@ namespace GalriTec.Velvalin.UnitMaster
 							}
 							else
 							{
-								foreach (KeyValuePair<EvermarkLabel, EvermarkLabel> change in labelChanges)
+								foreach (KeyValuePair<VelvalinLabel, VelvalinLabel> change in labelChanges)
 								{
 									PrintQueue.Remove(change.Key);
 									PrintQueue.Add(change.Value);
