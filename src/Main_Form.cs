@@ -221,7 +221,7 @@ namespace GalriTec.Velvalin.UnitMaster
                     // Find the specific tile and update it.
                     foreach (TileItem tile in tgInbound.Items)
                     {
-                        if (String.Compare(tile.Elements[0].Text, title, false) == 0) // Found it/them - update the description.
+                        if (String.Compare(tile.Elements[0].Text.TrimStart('0'), title, false) == 0 | String.Compare(tile.Elements[0].Text, title, false) == 0) // Found it/them - update the description.
                         {
                             // Check that we have two elements, change Bottom one.
                             if (tile.Elements.Count > 1)

@@ -166,10 +166,12 @@ namespace NorthernApex.Velvalin.Core
                     {
                         return new T { IsError = true, ErrCode = ErrorCode.NotAvailable, ErrMsg = "Core is not available: " + dataFile };
                     }
+                    CoreData data;
                     using (var stream = File.OpenRead(dataFile))
                     {
-                        return query((CoreData)Serializer.Deserialize(stream));
+                        data = (CoreData)Serializer.Deserialize(stream);
                     }
+                    return query(data);
                 }
             }
             catch (Exception ex)

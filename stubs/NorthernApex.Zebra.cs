@@ -119,7 +119,6 @@ namespace NorthernApex.Zebra
                     throw new IOException("Connection timed out");
                 }
                 client = tcp;
-                client.ReceiveTimeout = 1000;
                 PrinterSerialNbr = GetVar("device.unique_id");
                 PrinterMAC = GetVar("internal_wired.mac_addr");
                 SetConnected(true);
@@ -131,21 +130,18 @@ namespace NorthernApex.Zebra
             }
         }
 
-        // Asks the printer for a setting (SGD getvar); the answer is the quoted value, empty when none comes.
+        // Asks the printer for a setting (SGD getvar); the answer is the quoted value, empty when none comes within a second.
         private string GetVar(string name)
         {
             byte[] request = Encoding.ASCII.GetBytes($"! U1 getvar \"{name}\"\r\n");
             client.GetStream().Write(request, 0, request.Length);
-            try
-            {
-                var buffer = new byte[256];
-                int read = client.GetStream().Read(buffer, 0, buffer.Length);
-                return Encoding.ASCII.GetString(buffer, 0, read).Trim().Trim('"');
-            }
-            catch (IOException)
+            if (!client.Client.Poll(1000000, SelectMode.SelectRead) || client.Available == 0)
             {
                 return "";
             }
+            var buffer = new byte[256];
+            int read = client.GetStream().Read(buffer, 0, buffer.Length);
+            return Encoding.ASCII.GetString(buffer, 0, read).Trim().Trim('"');
         }
 
         // Sends what is queued; answers whether anything was.

@@ -6,7 +6,7 @@ namespace GalriTec.Velvalin.UnitMaster
     // A dialog of captioned fields, one a row, with OK and Cancel.
     public class FieldForm : Form
     {
-        private readonly TableLayoutPanel fields = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, AutoScroll = true, Padding = new Padding(10) };
+        private readonly TableLayoutPanel fields = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, Padding = new Padding(10) };
         protected readonly FlowLayoutPanel Buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 60, FlowDirection = FlowDirection.RightToLeft };
         protected readonly Button BtnOK = new Button { Text = "OK", DialogResult = DialogResult.OK, Size = new Size(110, 45) };
 

@@ -165,6 +165,7 @@ namespace GalriTec.Velvalin.UnitMaster
 										if (oResponse3.ErrCode == ErrorCode.NoRecordsFound)
 										{
 											CurrentLabelNum = 1;
+											label.LabelNum = CurrentLabelNum.ToString().PadLeft(6, '0');
 										}
 										else if (!string.IsNullOrWhiteSpace(oResponse3.LabelNum))
 										{
@@ -189,6 +190,7 @@ namespace GalriTec.Velvalin.UnitMaster
 										if (oResponse3.ErrCode == ErrorCode.NoRecordsFound)
 										{
 											CurrentLabelNum = 1;
+											label.LabelNum = CurrentLabelNum.ToString().PadLeft(5, '0');
 										}
 										else if (!string.IsNullOrWhiteSpace(oResponse3.LabelNum))
 										{
@@ -387,7 +389,7 @@ namespace GalriTec.Velvalin.UnitMaster
 				if (!string.IsNullOrWhiteSpace(CurrentProductionRun.InboundUnits))
 				{
 					List<string> usedInboundUnitArray =
-						CurrentProductionRun.InboundUnits.Split(',').ToList();
+						CurrentProductionRun.InboundUnits.Split('/').ToList();
 
 					foreach (string labelNum in usedInboundUnitArray)
 					{
@@ -400,7 +402,7 @@ namespace GalriTec.Velvalin.UnitMaster
 
 				if(!string.IsNullOrWhiteSpace(CurrentProductionRun.OutboundUnits))
 				{
-					List<string> usedOutboundUnitArray = CurrentProductionRun.OutboundUnits.Split(',').ToList();
+					List<string> usedOutboundUnitArray = CurrentProductionRun.OutboundUnits.Split('/').ToList();
 
 					foreach (string labelNum in usedOutboundUnitArray)
 					{
