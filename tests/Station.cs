@@ -109,7 +109,19 @@ namespace UnitMaster.Tests
             return this;
         }
 
-        public Station Answer(DialogResult result) => Answer(f => f.DialogResult = result);
+        // Presses the dialog's button for the result, as the operator does.
+        public Station Answer(DialogResult result) => Answer(f =>
+        {
+            Button button = Flatten(f).OfType<Button>().FirstOrDefault(b => b.DialogResult == result);
+            if (button != null)
+            {
+                button.PerformClick();
+            }
+            else
+            {
+                f.DialogResult = result;
+            }
+        });
 
         public static void Type(Form dialog, int index, string text) => dialog.Controls.Cast<Control>().SelectMany(Flatten).OfType<TextBox>().ElementAt(index).Text = text;
 
