@@ -194,6 +194,7 @@ namespace UnitMaster.Tests
 
         public Printer()
         {
+            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             listener.Start();
             new Thread(() =>
             {
