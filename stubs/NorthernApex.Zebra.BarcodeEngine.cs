@@ -12,7 +12,7 @@ namespace NorthernApex.Zebra.BarcodeEngine
 {
     public class ScannerEngine
     {
-        public const int Port = 9200;
+        private const int Port = 9200;
 
         private readonly List<string> scanners = new List<string>();
         private TcpListener listener;

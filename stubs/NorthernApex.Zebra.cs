@@ -13,19 +13,18 @@ namespace NorthernApex.Zebra
 {
     public class ZebraConfig
     {
+        // usb: whether the printer is on USB; here it is always reached over the network
         public ZebraConfig(string ipAddress, bool usb)
         {
             IpAddress = ipAddress;
-            Usb = usb;
         }
 
         public string IpAddress { get; }
-        public bool Usb { get; }
     }
 
     public class PrinterControl
     {
-        public const int Port = 9100;
+        private const int Port = 9100;
 
         public enum CtrlState { Initializing, Stopped, Faulted, Idle, PrintingLabel }
 
