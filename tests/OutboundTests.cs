@@ -7,12 +7,6 @@ namespace UnitMaster.Tests
 {
     public class OutboundTests
     {
-        private static void CreateOutbound(Station s, string lf)
-        {
-            s.Answer(f => Station.Type(f, 5, lf)).Answer(DialogResult.OK);
-            s.Get<Button>("btnCreateOutbound").PerformClick();
-        }
-
         [Fact]
         public void CreateOutboundTakesTheRunsMaterialAndUseRemainingTakesAllThatIsLeft()
         {
@@ -21,7 +15,7 @@ namespace UnitMaster.Tests
             {
                 s.Processing();
                 s.Scan("10001", () => s.Tiles("tgInbound").Count == 1);
-                CreateOutbound(s, "150");
+                s.CreateOutbound("150");
                 var label = (VelvalinLabel)s.Tiles("tgOutbound")[0].Tag;
                 Assert.Equal(new[] { "OUT", "Red Oak", "FAS", "4/4", "6", "Hardwood Supply" }, new[] { label.Direction, label.Species, label.Grade, label.Thickness, label.Width, label.Vendor });
                 Assert.Equal(new[] { "", "150 LF" }, s.Tiles("tgOutbound")[0].Elements.Select(e => e.Text));
@@ -42,7 +36,7 @@ namespace UnitMaster.Tests
                 s.Processing();
                 s.Scan("10001", () => s.Tiles("tgInbound").Count == 1);
                 s.Scan("004321", () => s.Tiles("tgInbound").Count == 2);
-                CreateOutbound(s, "500");
+                s.CreateOutbound("500");
                 s.Answer(DialogResult.OK);
                 s.ClickTile("tcOutbound", 0);
 
@@ -63,7 +57,7 @@ namespace UnitMaster.Tests
                 Assert.Contains("^FDSpecies: Maple^FS", printer.Received);
                 Assert.Contains("^FDLF: 500^FS", printer.Received);
 
-                CreateOutbound(s, "50");
+                s.CreateOutbound("50");
                 s.Answer(DialogResult.OK);
                 s.ClickTile("tcOutbound", 1);
                 Assert.Equal("000002", Station.Text(s.Tiles("tgOutbound")[1], 0));
@@ -82,8 +76,8 @@ namespace UnitMaster.Tests
             {
                 s.Processing();
                 s.Scan("10003", () => s.Tiles("tgInbound").Count == 1);
-                CreateOutbound(s, "100");
-                CreateOutbound(s, "200");
+                s.CreateOutbound("100");
+                s.CreateOutbound("200");
                 s.Answer(DialogResult.OK);
                 s.ClickTile("tcOutbound", 1);
                 Assert.Equal(200.0, s.Get<double>("TotalOutput"));

@@ -15,8 +15,7 @@ namespace UnitMaster.Tests
             {
                 s.Processing();
                 s.Scan("10001", () => s.Tiles("tgInbound").Count == 1);
-                s.Answer(f => Station.Type(f, 5, "100")).Answer(DialogResult.OK);
-                s.Get<Button>("btnCreateOutbound").PerformClick();
+                s.CreateOutbound("100");
                 s.Answer(DialogResult.OK);
                 s.ClickTile("tcOutbound", 0);
                 s.Menu("Exit");

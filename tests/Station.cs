@@ -169,6 +169,13 @@ namespace UnitMaster.Tests
             Until(taken, "scan of " + barcode);
         }
 
+        // Creates an outbound unit of so many LF through the ticket dialog.
+        public void CreateOutbound(string lf)
+        {
+            Answer(f => Type(f, 5, lf)).Answer(DialogResult.OK);
+            Get<Button>("btnCreateOutbound").PerformClick();
+        }
+
         public List<TileItem> Tiles(string group) => Get<TileGroup>(group).Items.ToList();
 
         public static string Text(TileItem tile, int element) => tile.Elements[element].Text;
