@@ -34,15 +34,6 @@ namespace GalriTec.Velvalin.UnitMaster
             try
             {
                 ActivityLogger.Log("Form Load Event");
-                if (App.Configuration.VerboseLoggingEnabled)
-                {
-                    AppLogger.Add(new FileLogger(LogLevel.Verbose));
-                }
-                else
-                {
-                    AppLogger.Add(new FileLogger(LogLevel.Warning));
-                }
-
                 ChangeState(SysState.Startup);
             }
             catch (Exception ex)

@@ -65,6 +65,16 @@ namespace UnitMaster.Tests
                 s.Core.UnitMaster_GetByInboundAndOutboundUnit(55555, 55555, ref saved);
                 Assert.Equal("MC_Races", saved.UnitMasterList.Single().MachineCenter);
             });
+
+            // MC_Resaw takes BF: a unit kept in LF counts with its ticket's BF
+            using Station resaw = Station.Settings("MC_Resaw");
+            resaw.Run(s =>
+            {
+                s.Processing();
+                s.Scan("10001", () => s.Tiles("tgInbound").Count == 1);
+                Assert.Equal("200 BF", Station.Text(s.Tiles("tgInbound")[0], 1));
+                Assert.Equal(200, s.Get<int>("MaterialAmtLeft"));
+            });
         }
 
         [Fact]

@@ -133,7 +133,7 @@ namespace GalriTec.Velvalin.UnitMaster
                             MaterialAmtLeft = 0;
                             TotalInput = 0;
                             TotalOutput = 0;
-                            lblUMUsed.Text = "Used " + mMachineCenter.InputQuantityUnit;
+                            lblUMAvailable.Text = "Used " + mMachineCenter.InputQuantityUnit;
                             lblUMUsed.Text = "Produced " + mMachineCenter.OutputQuantityUnit;
                             productionStartTime = Convert.ToDateTime(DateTime.Now.ToString("dd-MMM-yyy hh:mm:ss tt"));
                             ((Control)TabControlMain).Visible = true;
@@ -239,14 +239,14 @@ namespace GalriTec.Velvalin.UnitMaster
             // shutdown printer comm library
             try
             {
-                // detach handlers
-                LabelPrinter.ConnectionStatusChanged -= OnPrinterConnectionStatusChanged;
-                LabelPrinter.LabelPrinted -= OnLabelPrinted;
-                LabelPrinter.PrintQueueEmpty -= OnPrintQueueEmpty;
-                LabelPrinter.StatusChange -= OnPrinterStatusChanged;
-                // shutdown printer with pending print queue
                 if (LabelPrinter != null)
                 {
+                    // detach handlers
+                    LabelPrinter.ConnectionStatusChanged -= OnPrinterConnectionStatusChanged;
+                    LabelPrinter.LabelPrinted -= OnLabelPrinted;
+                    LabelPrinter.PrintQueueEmpty -= OnPrintQueueEmpty;
+                    LabelPrinter.StatusChange -= OnPrinterStatusChanged;
+                    // shutdown printer with pending print queue
                     LabelPrinter.ShutdownWithWait(2000);
                     while (LabelPrinter != null && !LabelPrinter.WaitForShutdown(2500))
                         Thread.Sleep(500);
@@ -404,7 +404,7 @@ namespace GalriTec.Velvalin.UnitMaster
             {
                 if (!IsFiveOrSixDigitNumber(barcode))
                 {
-                    NorthernApex.Windows.Forms.BigMessageBox.Show(string.Format("Barcode scanned {0} is not a valid unit master barcode.{1}{2}The barcode must be a {3}valid 5-6 digit number.", new object[] { Constants.vbCrLf, Constants.vbCrLf, Constants.vbCrLf, Constants.vbCrLf }), "Invalid Barcode!", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                    NorthernApex.Windows.Forms.BigMessageBox.Show(string.Format("Barcode scanned {0} is not a valid unit master barcode.{1}{2}The barcode must be a {3}valid 5-6 digit number.", new object[] { barcode, Constants.vbCrLf, Constants.vbCrLf, Constants.vbCrLf }), "Invalid Barcode!", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                     return;
                 }
 
@@ -463,7 +463,7 @@ namespace GalriTec.Velvalin.UnitMaster
                                 coreClient.TicketLog_GetByLabelNum(barcode, ref t);
                                 if (mMachineCenter.InputQuantityUnit != unit.MaterialUM && t.TicketResponse != null)
                                 {
-                                    if (unit.MaterialUM == "LF")
+                                    if (mMachineCenter.InputQuantityUnit == "LF")
                                     {
                                         unit.UnusedMaterialAmt = Conversions.ToInteger(t.TicketResponse.LF);
                                     }

@@ -315,7 +315,8 @@ public partial class FrmMain
         bool result = default;
         try
         {
-            if (new Ping().Send(ipAddress.Trim(), 5000).Status == IPStatus.Success)
+            using Ping ping = new Ping();
+            if (ping.Send(ipAddress.Trim(), 5000).Status == IPStatus.Success)
             {
                 result = true;
             }
@@ -346,7 +347,7 @@ public partial class FrmMain
                 machineCenterList = result2.MachineCenterList;
                 if (Operators.CompareString(App.Configuration.MachineCenter, "", TextCompare: false) == 0)
                 {
-                    int index = new Random().Next(0, checked(machineCenterList.Count - 1));
+                    int index = new Random().Next(0, machineCenterList.Count);
                     App.Configuration.MachineCenter = machineCenterList[index].MachineCenter;
                     App.Configuration.Write();
                 }

@@ -227,7 +227,7 @@ namespace GalriTec.Velvalin.UnitMaster
 								CoreResponse oResponse4 = null;
 								if (!coreClient.UnitMaster_Insert(newUMOut, ref oResponse4))
 								{
-									BigMessageBox.Show("ERROR:" + Environment.NewLine + oResponse4.ErrMsg, Conversions.ToString(0), (MessageBoxButtons)MessageBoxIcon.Exclamation, MessageBoxIcon.None);
+									BigMessageBox.Show("ERROR:" + Environment.NewLine + oResponse4.ErrMsg, "Error", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 									AppLogger.LogMsg(LogLevel.Error, "[ UNIT MASTER CONTROL ERROR ] - {0}", oResponse4.ErrMsg);
 									return;
 								}
@@ -246,7 +246,7 @@ namespace GalriTec.Velvalin.UnitMaster
 										CoreResponse oResponse5 = null;
 										if (!coreClient.UnitMaster_Insert(newUMIn, ref oResponse5))
 										{
-											BigMessageBox.Show("ERROR:" + Environment.NewLine + oResponse5.ErrMsg, Conversions.ToString(0), (MessageBoxButtons)MessageBoxIcon.Exclamation, MessageBoxIcon.None);
+											BigMessageBox.Show("ERROR:" + Environment.NewLine + oResponse5.ErrMsg, "Error", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 											AppLogger.LogMsg(LogLevel.Error, "[ UNIT MASTER CONTROL ERROR ] - {0}", oResponse5.ErrMsg);
 											return;
 										}
@@ -366,7 +366,7 @@ namespace GalriTec.Velvalin.UnitMaster
 						return;
 					}
 
-					BigMessageBox.Show("Manually lookup ticket # " + CurrentLabelNum + " to attach it the machine center." + Environment.NewLine + oResponse7.ErrMsg, "Error", MessageBoxButtons.OK, MessageBoxIcon.None);
+					BigMessageBox.Show("Manually lookup ticket # " + text + " to attach it the machine center." + Environment.NewLine + oResponse7.ErrMsg, "Error", MessageBoxButtons.OK, MessageBoxIcon.None);
 				}
 			}
 			catch (Exception ex)
