@@ -76,7 +76,11 @@ namespace UnitMaster.Tests
             {
                 s.Processing();
                 s.Scan("10003", () => s.Tiles("tgInbound").Count == 1);
+                s.CreateOutbound("50");
                 s.CreateOutbound("100");
+                s.Answer(DialogResult.Abort);
+                s.ClickTile("tcOutbound", 0);
+                Assert.Same(s.Tiles("tgOutbound")[0].Tag, Assert.Single(s.Get<System.Collections.IList>("PrintQueue")));
                 s.CreateOutbound("200");
                 s.Answer(DialogResult.OK);
                 s.ClickTile("tcOutbound", 1);

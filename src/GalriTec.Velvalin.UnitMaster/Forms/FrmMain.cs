@@ -35,7 +35,7 @@ public partial class FrmMain
             VelvalinLabel velvalinLabel = null;
             foreach (VelvalinLabel item in PrintQueue)
             {
-                if (Operators.CompareString(item.LabelNum, title, TextCompare: false) == 0)
+                if ((object)item == clickedTile.Tag)
                 {
                     velvalinLabel = item;
                 }
