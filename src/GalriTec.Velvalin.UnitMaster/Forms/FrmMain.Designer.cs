@@ -147,7 +147,7 @@ namespace GalriTec.Velvalin.UnitMaster
 				Dictionary<VelvalinLabel, VelvalinLabel> labelChanges = new Dictionary<VelvalinLabel, VelvalinLabel>();
 				foreach (VelvalinLabel label in PrintQueue)
 				{
-					if ((object)label == item.Tag)
+					if (label == item.Tag)
 					{
 						found = true;
 						using (FrmTicket ticket = new FrmTicket(this, label, Bypass: false, PerformDataLoad: false, EditMode: false, item, suppressOutboundClick))
@@ -339,7 +339,7 @@ namespace GalriTec.Velvalin.UnitMaster
 					}
 
 					CoreTicketLogResponse oResponse7 = null;
-					coreClient.TicketLog_GetByLabelNum(text.ToString().PadLeft(6, '0'), ref oResponse7);
+					coreClient.TicketLog_GetByLabelNum(text.PadLeft(6, '0'), ref oResponse7);
 					if (!oResponse7.IsError && oResponse7.TicketResponse != null)
 					{
 						using (FrmTicket ticket2 = new FrmTicket(this, oResponse7.TicketResponse, Bypass: true, PerformDataLoad: false, EditMode: false, item, false))
@@ -352,7 +352,7 @@ namespace GalriTec.Velvalin.UnitMaster
 						}
 						return;
 					}
-					coreClient.TicketLog_GetByLabelNum(text.ToString().PadLeft(5, '0'), ref oResponse7);
+					coreClient.TicketLog_GetByLabelNum(text.PadLeft(5, '0'), ref oResponse7);
 					if (!oResponse7.IsError && oResponse7.TicketResponse != null)
 					{
 						using (FrmTicket ticket3 = new FrmTicket(this, oResponse7.TicketResponse, Bypass: true, PerformDataLoad: false, EditMode: false, item, false))
@@ -371,14 +371,11 @@ namespace GalriTec.Velvalin.UnitMaster
 			}
 			catch (Exception ex)
 			{
-				ProjectData.SetProjectError(ex);
 				if (!ex.Message.Contains("StatusChangedEventArgs"))
 				{
-					BigMessageBox.Show("DEVEXPRESS RUNTIME ERROR - " + ex.Message, Conversions.ToString(0), (MessageBoxButtons)MessageBoxIcon.Exclamation, MessageBoxIcon.None);
+					BigMessageBox.Show("DEVEXPRESS RUNTIME ERROR - " + ex.Message, "0", (MessageBoxButtons)MessageBoxIcon.Exclamation, MessageBoxIcon.None);
 					AppLogger.LogMsg(LogLevel.Error, "[ UNIT MASTER CONTROL DEVEXPRESS ERROR EVENT] - {0}", ex.Message);
 				}
-
-				ProjectData.ClearProjectError();
 			}
 		}
 
@@ -415,9 +412,7 @@ namespace GalriTec.Velvalin.UnitMaster
 			}
 			catch (Exception e)
 			{
-				ProjectData.SetProjectError(e);
 				AppLogger.LogMsg(LogLevel.Error, "[ PRODUCTION RUN UNIT CHECK ERROR ] - {0}", e.Message);
-				ProjectData.ClearProjectError();
 			}
 		}
 

@@ -14,7 +14,6 @@ using NorthernApex.Windows.Forms;
 using NorthernApex.Windows.Forms.Keyboard;
 using NorthernApex.Zebra;
 using NorthernApex.Zebra.BarcodeEngine;
-using static GalriTec.Velvalin.UnitMaster.FrmMain;
 
 namespace GalriTec.Velvalin.UnitMaster
 {
@@ -136,7 +135,7 @@ namespace GalriTec.Velvalin.UnitMaster
                             lblUMAvailable.Text = "Used " + mMachineCenter.InputQuantityUnit;
                             lblUMUsed.Text = "Produced " + mMachineCenter.OutputQuantityUnit;
                             productionStartTime = Convert.ToDateTime(DateTime.Now.ToString("dd-MMM-yyy hh:mm:ss tt"));
-                            ((Control)TabControlMain).Visible = true;
+                            TabControlMain.Visible = true;
                             btnCreateOutbound.Visible = true;
                             btnUseRemaining.Visible = true;
                             btnUseRemaining.Text = string.Format("Use Remaining {0}", mMachineCenter.InputQuantityUnit);
@@ -451,7 +450,7 @@ namespace GalriTec.Velvalin.UnitMaster
                 if (coreClient != null)
                 {
                     coreClient.UnitMaster_GetByInboundAndOutboundUnit(Conversions.ToLong(barcode), Conversions.ToLong(barcode), ref response);
-                    if ((bool)response.IsError == false)
+                    if (response.IsError == false)
                     {
                         // Found in UnitMaster table...
                         if (response.UnitMasterList != null && response.UnitMasterList.Count > 0)
@@ -480,7 +479,7 @@ namespace GalriTec.Velvalin.UnitMaster
                                 TotalInput = TotalInput + unit.UnusedMaterialAmt;
                                 ConsumeMaterial(false, 0, null);
                                 // populate WebProd Mx fields
-                                if ((bool)response.IsError == false && t.TicketResponse != null)
+                                if (response.IsError == false && t.TicketResponse != null)
                                 {
                                     mVendor = t.TicketResponse.Vendor;
                                     mWidth = t.TicketResponse.Width;
@@ -512,7 +511,7 @@ namespace GalriTec.Velvalin.UnitMaster
                                         }
                                         else
                                         {
-                                            NorthernApex.Windows.Forms.BigMessageBox.Show("Error: Prod saving inbound unit, please contact support.", Conversions.ToString(0), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                                            NorthernApex.Windows.Forms.BigMessageBox.Show("Error: Prod saving inbound unit, please contact support.", "0", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                                             AppLogger.LogMsg(LogLevel.WARN, "FrmMain: Error saving inboud unit in database = @err", r?.ErrMsg);
                                         }
                                     }
@@ -523,7 +522,7 @@ namespace GalriTec.Velvalin.UnitMaster
                     // Prod DB error looking up unit
                     else
                     {
-                        NorthernApex.Windows.Forms.BigMessageBox.Show(string.Concat("Unit Master table error trying to locate unit! ", response.ErrMsg), Conversions.ToString(0), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                        NorthernApex.Windows.Forms.BigMessageBox.Show(string.Concat("Unit Master table error trying to locate unit! ", response.ErrMsg), "0", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                         AppLogger.LogMsg(LogLevel.WARN, "FrmMain: VerifyUnit encountered error = @err", response.ErrMsg);
                     }
                 }

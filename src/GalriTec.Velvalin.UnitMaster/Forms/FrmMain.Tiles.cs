@@ -42,9 +42,8 @@ namespace GalriTec.Velvalin.UnitMaster
             }
         }
 
-        private object SaveProductionRun()
+        private void SaveProductionRun()
         {
-            object result = default;
             string InboundUnits = "";
             string OutboundUnits = "";
 
@@ -132,7 +131,6 @@ namespace GalriTec.Velvalin.UnitMaster
                     }
                 }
             }
-            return result;
         }
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
@@ -145,7 +143,7 @@ namespace GalriTec.Velvalin.UnitMaster
             StopStatusTimer();
 
             ActivityLogger.Log("Form Closing Event");
-            System.Array prs = Process.GetProcessesByName("VBCSCompiler");
+            Process[] prs = Process.GetProcessesByName("VBCSCompiler");
             foreach (Process prr in prs)
             {
                 if (String.Compare(prr.MainWindowTitle, "", false) == 0)
@@ -381,9 +379,8 @@ namespace GalriTec.Velvalin.UnitMaster
                 AppLogger.LogMsg(LogLevel.Error, "AddOutboundTile(string item)", new object[] { ex });
             }
         }
-        private object ConsumeMaterial(bool addTotal, int sumAmtToDeduct = 0, TileItem cTile = null)
+        private void ConsumeMaterial(bool addTotal, int sumAmtToDeduct = 0, TileItem cTile = null)
         {
-            object result = default;
             if (sumAmtToDeduct > 0 & addTotal)
             {
                 foreach (NorthernApex.Velvalin.Core.UnitMaster unitMaster in UnitMasters)
@@ -430,7 +427,6 @@ namespace GalriTec.Velvalin.UnitMaster
             }
 
             lblUMAvailable.Text = "Material UU left: " + MaterialAmtLeft.ToString() + " " + mMachineCenter.InputQuantityUnit;
-            return result;
         }
        
 
@@ -451,7 +447,7 @@ namespace GalriTec.Velvalin.UnitMaster
             }
             else
             {
-                BigMessageBox.Show("Failed to update inbound unit.", default, MessageBoxButtons.OK, 0, MessageBoxDefaultButton.Button1);
+                BigMessageBox.Show("Failed to update inbound unit.", default, MessageBoxButtons.OK, MessageBoxIcon.None, MessageBoxDefaultButton.Button1);
                 AppLogger.LogMsg(LogLevel.Warning, "isSave (Inbound Unit)", new object[] { UpdateInboundLabelResp.ErrMsg });
             }
         }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Net.NetworkInformation;
-using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using DevExpress.XtraEditors;
@@ -23,9 +22,9 @@ public partial class FrmMain
         try
         {
             var itemElement = clickedTile.Elements[0];
-            object itemElement2 = clickedTile.Elements[1];
-            string xml = Conversions.ToString(NewLateBinding.LateGet(itemElement, null, "GetXml", Array.Empty<object>(), null, null, null));
-            int val = ExtractNumber(Conversions.ToString(NewLateBinding.LateGet(itemElement2, null, "GetXml", Array.Empty<object>(), null, null, null)));
+            var itemElement2 = clickedTile.Elements[1];
+            string xml = itemElement.GetXml();
+            int val = ExtractNumber(itemElement2.GetXml());
             if (Operators.CompareString(xml, "", TextCompare: false) != 0)
             {
                 TotalOutput -= val;
@@ -35,7 +34,7 @@ public partial class FrmMain
             VelvalinLabel velvalinLabel = null;
             foreach (VelvalinLabel item in PrintQueue)
             {
-                if ((object)item == clickedTile.Tag)
+                if (item == clickedTile.Tag)
                 {
                     velvalinLabel = item;
                 }
@@ -54,10 +53,7 @@ public partial class FrmMain
         }
         catch (Exception ex)
         {
-            ProjectData.SetProjectError(ex);
-            Exception ex2 = ex;
-            AppLogger.LogMsg(LogLevel.Error, "Remove Outbound Tile: {0}", new object[] { ex2 });
-            ProjectData.ClearProjectError();
+            AppLogger.LogMsg(LogLevel.Error, "Remove Outbound Tile: {0}", new object[] { ex });
         }
     }
 
@@ -82,7 +78,7 @@ public partial class FrmMain
             {
                 coreClient.MachineCenterInfo_GetAll(ref coreMachineCenterResponse);
                 cbOutputProcess.Items.Clear();
-                if ((object)coreMachineCenterResponse != null && !coreMachineCenterResponse.IsError && coreMachineCenterResponse.MachineCenterList.Count > 0)
+                if (coreMachineCenterResponse != null && !coreMachineCenterResponse.IsError && coreMachineCenterResponse.MachineCenterList.Count > 0)
                 {
                     cbOutputProcess.Items.Add("");
                     foreach (MachineCenter machineCenter in coreMachineCenterResponse.MachineCenterList)
@@ -102,10 +98,7 @@ public partial class FrmMain
         }
         catch (Exception ex)
         {
-            ProjectData.SetProjectError(ex);
-            Exception ex2 = ex;
-            AppLogger.LogMsg(LogLevel.Error, "Select Tree View Tab: {0}", new object[] { ex2 });
-            ProjectData.ClearProjectError();
+            AppLogger.LogMsg(LogLevel.Error, "Select Tree View Tab: {0}", new object[] { ex });
         }
     }
 
@@ -140,10 +133,7 @@ public partial class FrmMain
         }
         catch (Exception ex)
         {
-            ProjectData.SetProjectError(ex);
-            Exception ex2 = ex;
-            AppLogger.LogMsg(LogLevel.Error, "Exit Tree View Tab: {0}", new object[] { ex2 });
-            ProjectData.ClearProjectError();
+            AppLogger.LogMsg(LogLevel.Error, "Exit Tree View Tab: {0}", new object[] { ex });
         }
     }
 
@@ -185,10 +175,7 @@ public partial class FrmMain
         }
         catch (Exception ex)
         {
-            ProjectData.SetProjectError(ex);
-            Exception ex2 = ex;
-            AppLogger.LogMsg(LogLevel.Error, "Show Options: {0}", new object[] { ex2 });
-            ProjectData.ClearProjectError();
+            AppLogger.LogMsg(LogLevel.Error, "Show Options: {0}", new object[] { ex });
         }
     }
 
@@ -231,10 +218,7 @@ public partial class FrmMain
         }
         catch (Exception ex)
         {
-            ProjectData.SetProjectError(ex);
-            Exception ex2 = ex;
-            AppLogger.LogMsg(LogLevel.Error, "Timer Tick: {0}", new object[] { ex2 });
-            ProjectData.ClearProjectError();
+            AppLogger.LogMsg(LogLevel.Error, "Timer Tick: {0}", new object[] { ex });
         }
     }
 
@@ -246,10 +230,7 @@ public partial class FrmMain
         }
         catch (Exception ex)
         {
-            ProjectData.SetProjectError(ex);
-            Exception ex2 = ex;
-            AppLogger.LogMsg(LogLevel.Error, "Saving Window State: {0}", new object[] { ex2 });
-            ProjectData.ClearProjectError();
+            AppLogger.LogMsg(LogLevel.Error, "Saving Window State: {0}", new object[] { ex });
         }
     }
 
@@ -271,14 +252,11 @@ public partial class FrmMain
         }
         catch (Exception ex)
         {
-            ProjectData.SetProjectError(ex);
-            Exception ex2 = ex;
-            AppLogger.LogMsg(LogLevel.Error, "Saving Window State: {0}", new object[] { ex2 });
-            ProjectData.ClearProjectError();
+            AppLogger.LogMsg(LogLevel.Error, "Saving Window State: {0}", new object[] { ex });
         }
     }
 
-    protected bool CheckPasswordEntry(string EncryptedValidPassword, [Optional][DefaultParameterValue(false)] ref bool Cancelled)
+    protected bool CheckPasswordEntry(string EncryptedValidPassword, ref bool Cancelled)
     {
         bool result = default;
         try
@@ -302,10 +280,7 @@ public partial class FrmMain
         }
         catch (Exception ex)
         {
-            ProjectData.SetProjectError(ex);
-            Exception ex2 = ex;
-            AppLogger.LogMsg(LogLevel.Error, "Check Password Entry: {0}", new object[] { ex2 });
-            ProjectData.ClearProjectError();
+            AppLogger.LogMsg(LogLevel.Error, "Check Password Entry: {0}", new object[] { ex });
         }
         return result;
     }
@@ -327,10 +302,7 @@ public partial class FrmMain
         }
         catch (Exception ex)
         {
-            ProjectData.SetProjectError(ex);
-            Exception ex2 = ex;
-            BigMessageBox.Show(ex2.Message, "ping app.Config.Printer_IP_Address Exception", MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1, (MessageBoxOptions)0);
-            ProjectData.ClearProjectError();
+            BigMessageBox.Show(ex.Message, "ping app.Config.Printer_IP_Address Exception", MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1);
         }
 
         return result;
@@ -361,12 +333,12 @@ public partial class FrmMain
                 }
                 return true;
             }
-            BigMessageBox.Show("Unable to retrieve Machine Center Data From Core. Check Core is available.\r\n" + ((result2 != null) ? result2.ErrMsg : null), "Core is not available", MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1, (MessageBoxOptions)0);
+            BigMessageBox.Show("Unable to retrieve Machine Center Data From Core. Check Core is available.\r\n" + ((result2 != null) ? result2.ErrMsg : null), "Core is not available", MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
         }
         return false;
     }
 
-    private object LoadProductionRun()
+    private void LoadProductionRun()
     {
         bool flag = true;
         CoreProductionRunMasterResponse result2 = default;
@@ -420,14 +392,13 @@ public partial class FrmMain
             coreClient.ProductionRunMaster_Insert(CurrentProductionRun, ref result3);
             if (result3.IsError)
             {
-                BigMessageBox.Show("Unable to insert new production run into database: Production Run: " + CurrentProductionRun.ProdRun + " Machine ID: " + App.Configuration.MachineID + "  " + result3.ErrMsg, "Database Error", MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1, (MessageBoxOptions)0);
+                BigMessageBox.Show("Unable to insert new production run into database: Production Run: " + CurrentProductionRun.ProdRun + " Machine ID: " + App.Configuration.MachineID + "  " + result3.ErrMsg, "Database Error", MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
             }
             else
             {
                 lblProductionRun.Text = "Production Run: " + CurrentProductionRun.ProdRun;
             }
         }
-        return null;
     }
 
     private void ChangeState(SysState newState)
@@ -443,10 +414,7 @@ public partial class FrmMain
         }
         catch (Exception ex)
         {
-            ProjectData.SetProjectError(ex);
-            Exception ex2 = ex;
-            AppLogger.LogMsg(LogLevel.Error, "Changing State: {0}", new object[] { ex2 });
-            ProjectData.ClearProjectError();
+            AppLogger.LogMsg(LogLevel.Error, "Changing State: {0}", new object[] { ex });
         }
     }
 }
