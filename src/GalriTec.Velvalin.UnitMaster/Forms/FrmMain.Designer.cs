@@ -143,7 +143,7 @@ namespace GalriTec.Velvalin.UnitMaster
 				bool found = false;
 				DevExpress.XtraEditors.TileItem item = e.Item;
 				string labelNum = item.Elements[0].Text;
-				string labelTime = item.Elements[1].Text;
+				string description = item.Elements[1].Text;
 				Dictionary<VelvalinLabel, VelvalinLabel> labelChanges = new Dictionary<VelvalinLabel, VelvalinLabel>();
 				foreach (VelvalinLabel label in PrintQueue)
 				{
@@ -232,7 +232,7 @@ namespace GalriTec.Velvalin.UnitMaster
 									return;
 								}
 
-								int remainingAmt = ExtractNumber(labelTime);
+								int remainingAmt = ExtractNumber(description);
 								foreach (NorthernApex.Velvalin.Core.UnitMaster usableInboundUnit in UnitMasters)
 								{
 									if (usableInboundUnit.UnusedMaterialAmt > 0)
@@ -271,8 +271,8 @@ namespace GalriTec.Velvalin.UnitMaster
 								coreClient.TicketLog_Insert(ticket.mEvermarkLabel, ref oResponse6);
 								if (!oResponse6.IsError)
 								{
-									string useMe = BuildEvermarkLabel(ticket.mEvermarkLabel);
-									LabelPrinter.SendLabelFormat(useMe);
+									string zpl = BuildEvermarkLabel(ticket.mEvermarkLabel);
+									LabelPrinter.SendLabelFormat(zpl);
 									PrintedLabelNums.Add(ticket.mEvermarkLabel.LabelNum);
 									item.AppearanceItem.Normal.BackColor = Color.DarkGreen;
 									item.Checked = true;
@@ -296,12 +296,12 @@ namespace GalriTec.Velvalin.UnitMaster
 
 									if (item.Elements.Count > 1)
 									{
-										item.Elements[1].Text = labelTime;
+										item.Elements[1].Text = description;
 									}
 									else
 									{
 										DevExpress.XtraEditors.TileItemElement ele = new DevExpress.XtraEditors.TileItemElement();
-										ele.Text = labelTime;
+										ele.Text = description;
 										ele.TextAlignment = DevExpress.XtraEditors.TileItemContentAlignment.MiddleCenter;
 										item.Elements.Add(ele);
 									}
@@ -346,8 +346,8 @@ namespace GalriTec.Velvalin.UnitMaster
 						{
 							if (ticket2.ShowDialog() == DialogResult.OK)
 							{
-								string useMe2 = BuildEvermarkLabel(oResponse7.TicketResponse);
-								LabelPrinter.SendLabelFormat(useMe2);
+								string zpl = BuildEvermarkLabel(oResponse7.TicketResponse);
+								LabelPrinter.SendLabelFormat(zpl);
 							}
 						}
 						return;
@@ -359,8 +359,8 @@ namespace GalriTec.Velvalin.UnitMaster
 						{
 							if (ticket3.ShowDialog() == DialogResult.OK)
 							{
-								string useMe3 = BuildEvermarkLabel(oResponse7.TicketResponse);
-								LabelPrinter.SendLabelFormat(useMe3);
+								string zpl = BuildEvermarkLabel(oResponse7.TicketResponse);
+								LabelPrinter.SendLabelFormat(zpl);
 							}
 						}
 						return;

@@ -362,10 +362,10 @@ namespace GalriTec.Velvalin.UnitMaster
         {
             try
             {
-                bool x = false;
+                bool connected = false;
                 if (LabelPrinter != null)
-                    x = LabelPrinter.IsConnected;
-                if (x)
+                    connected = LabelPrinter.IsConnected;
+                if (connected)
                 {
                     ActivityLogger.Log("Printer Connection Test: CONNECTED");
                 }
@@ -374,10 +374,10 @@ namespace GalriTec.Velvalin.UnitMaster
                     ActivityLogger.Log("Printer Connection Test: NOT CONNECTED");
                 }
 
-                string s = $"Printer: {(x ? "Connected" : "Disconnected")}";
+                string s = $"Printer: {(connected ? "Connected" : "Disconnected")}";
                 lblPrinterStatus.Text = s;
-                lblPrinterStatus.ForeColor = x ? Color.Black : Color.White;
-                lblPrinterStatus.BackColor = x ? Color.LimeGreen : Color.Red;
+                lblPrinterStatus.ForeColor = connected ? Color.Black : Color.White;
+                lblPrinterStatus.BackColor = connected ? Color.LimeGreen : Color.Red;
             }
             catch (Exception ex)
             {

@@ -143,12 +143,12 @@ namespace GalriTec.Velvalin.UnitMaster
             StopStatusTimer();
 
             ActivityLogger.Log("Form Closing Event");
-            Process[] prs = Process.GetProcessesByName("VBCSCompiler");
-            foreach (Process prr in prs)
+            Process[] processes = Process.GetProcessesByName("VBCSCompiler");
+            foreach (Process process in processes)
             {
-                if (String.Compare(prr.MainWindowTitle, "", false) == 0)
+                if (String.Compare(process.MainWindowTitle, "", false) == 0)
                 {
-                    prr.Kill();
+                    process.Kill();
                 }
             }
         }
@@ -430,18 +430,18 @@ namespace GalriTec.Velvalin.UnitMaster
         }
        
 
-        private void SaveUnitMaster(ref NorthernApex.Velvalin.Core.UnitMaster umRec, int isEdit, TileItem cTile = null)
+        private void SaveUnitMaster(ref NorthernApex.Velvalin.Core.UnitMaster umRec, int unusedMaterialAmt, TileItem cTile = null)
         {
             CoreResponse UpdateInboundLabelResp = default(CoreResponse);
             if ((coreClient.UnitMaster_Update(umRec, ref UpdateInboundLabelResp)))
             {
                 if (cTile is not null)
                 {
-                    UpdateInboundTile(umRec.InboundUnit, isEdit.ToString(), cTile);
+                    UpdateInboundTile(umRec.InboundUnit, unusedMaterialAmt.ToString(), cTile);
                 }
                 else
                 {
-                    UpdateInboundTile(umRec.InboundUnit, isEdit.ToString());
+                    UpdateInboundTile(umRec.InboundUnit, unusedMaterialAmt.ToString());
                 }
 
             }

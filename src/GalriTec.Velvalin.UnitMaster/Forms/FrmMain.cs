@@ -57,19 +57,19 @@ public partial class FrmMain
         }
     }
 
-    private void ShowMenuOnButtonClick(object b, EventArgs c)
+    private void ShowMenuOnButtonClick(object sender, EventArgs e)
     {
         cmsMenu.Show(btnMenu.PointToScreen(new Point(0, 0)), ToolStripDropDownDirection.AboveRight);
     }
 
-    private void OnMenuClosed(object b, ToolStripDropDownClosedEventArgs c)
+    private void OnMenuClosed(object sender, ToolStripDropDownClosedEventArgs e)
     {
         cbMachineCenters.Items.Clear();
         cbMachineCenters.Items.AddRange(App.Configuration.AllowedMachineCenters.Split(','));
         cbMachineCenters.SelectedItem = App.Configuration.MachineCenter;
     }
 
-    private void ShowTreeViewer(object b, EventArgs c)
+    private void ShowTreeViewer(object sender, EventArgs e)
     {
         CoreMachineCenterResponse coreMachineCenterResponse = default;
         try
@@ -102,7 +102,7 @@ public partial class FrmMain
         }
     }
 
-    private void ExitTreeViewer(object b, EventArgs c)
+    private void ExitTreeViewer(object sender, EventArgs e)
     {
         try
         {
@@ -137,18 +137,18 @@ public partial class FrmMain
         }
     }
 
-    private void OpenOptions(object b, EventArgs c)
+    private void OpenOptions(object sender, EventArgs e)
     {
         try
         {
             string installedResourceCode = App.Configuration.InstalledResourceCode;
             bool cancelled = false;
-            bool flag = CheckPasswordEntry(installedResourceCode, ref cancelled);
-            if (!flag)
+            bool passwordValid = CheckPasswordEntry(installedResourceCode, ref cancelled);
+            if (!passwordValid)
             {
                 return;
             }
-            using (FrmOptions frmOptions = new FrmOptions(!flag, machineCenterList))
+            using (FrmOptions frmOptions = new FrmOptions(!passwordValid, machineCenterList))
             {
                 string printer_IP_Address = App.Configuration.Printer_IP_Address;
                 string allowedMachineCenters = App.Configuration.AllowedMachineCenters;
@@ -179,12 +179,12 @@ public partial class FrmMain
         }
     }
 
-    private void ExitApplication(object b, EventArgs c)
+    private void ExitApplication(object sender, EventArgs e)
     {
         Close();
     }
 
-    private void UpdateStatusIndicators(object b, EventArgs c)
+    private void UpdateStatusIndicators(object sender, EventArgs e)
     {
         try
         {
@@ -312,11 +312,11 @@ public partial class FrmMain
     {
         if (isCoreConnected)
         {
-            CoreMachineCenterResponse result2 = null;
-            coreClient.MachineCenterInfo_GetAll(ref result2);
-            if (result2 != null && !result2.IsError && result2.MachineCenterList.Count > 0)
+            CoreMachineCenterResponse response = null;
+            coreClient.MachineCenterInfo_GetAll(ref response);
+            if (response != null && !response.IsError && response.MachineCenterList.Count > 0)
             {
-                machineCenterList = result2.MachineCenterList;
+                machineCenterList = response.MachineCenterList;
                 if (Operators.CompareString(App.Configuration.MachineCenter, "", TextCompare: false) == 0)
                 {
                     int index = new Random().Next(0, machineCenterList.Count);
@@ -333,25 +333,25 @@ public partial class FrmMain
                 }
                 return true;
             }
-            BigMessageBox.Show("Unable to retrieve Machine Center Data From Core. Check Core is available.\r\n" + ((result2 != null) ? result2.ErrMsg : null), "Core is not available", MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
+            BigMessageBox.Show("Unable to retrieve Machine Center Data From Core. Check Core is available.\r\n" + ((response != null) ? response.ErrMsg : null), "Core is not available", MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
         }
         return false;
     }
 
     private void LoadProductionRun()
     {
-        bool flag = true;
-        CoreProductionRunMasterResponse result2 = default;
-        coreClient.ProductionRunMaster_GetByMachineCenterAndMachineID(App.Configuration.MachineCenter, App.Configuration.MachineID, ref result2);
-        if (!result2.IsError && result2.ProductionRunList != null && result2.ProductionRunList.Count > 0 && Operators.CompareString(result2.ProductionRunList[0].Status, "Complete", TextCompare: false) != 0 && Operators.CompareString(result2.ProductionRunList[0].MachineCenter, App.Configuration.MachineCenter, TextCompare: false) == 0)
+        bool newRun = true;
+        CoreProductionRunMasterResponse response = default;
+        coreClient.ProductionRunMaster_GetByMachineCenterAndMachineID(App.Configuration.MachineCenter, App.Configuration.MachineID, ref response);
+        if (!response.IsError && response.ProductionRunList != null && response.ProductionRunList.Count > 0 && Operators.CompareString(response.ProductionRunList[0].Status, "Complete", TextCompare: false) != 0 && Operators.CompareString(response.ProductionRunList[0].MachineCenter, App.Configuration.MachineCenter, TextCompare: false) == 0)
         {
-            CurrentProductionRun = result2.ProductionRunList[0];
-            lblProductionRun.Text = "Production Run: " + result2.ProductionRunList[0].ProdRun;
-            flag = false;
+            CurrentProductionRun = response.ProductionRunList[0];
+            lblProductionRun.Text = "Production Run: " + response.ProductionRunList[0].ProdRun;
+            newRun = false;
         }
-        if (flag)
+        if (newRun)
         {
-            CurrentProductionRun = ((result2.ProductionRunList == null || result2.ProductionRunList.Count == 0) ? new ProductionRunMaster
+            CurrentProductionRun = ((response.ProductionRunList == null || response.ProductionRunList.Count == 0) ? new ProductionRunMaster
             {
                 ProdRun = "1",
                 MachineID = App.Configuration.MachineID,
@@ -371,7 +371,7 @@ public partial class FrmMain
                 TimeStamp = DateTime.Now
             } : new ProductionRunMaster
             {
-                ProdRun = "P" + checked(Convert.ToInt32(Regex.Replace(result2.ProductionRunList[0].ProdRun, "P", "")) + 1).ToString(),
+                ProdRun = "P" + checked(Convert.ToInt32(Regex.Replace(response.ProductionRunList[0].ProdRun, "P", "")) + 1).ToString(),
                 MachineID = App.Configuration.MachineID,
                 MachineCenter = App.Configuration.MachineCenter,
                 StationName = "",
@@ -388,11 +388,11 @@ public partial class FrmMain
                 ProductSize = "",
                 TimeStamp = DateTime.Now
             });
-            CoreResponse result3 = default;
-            coreClient.ProductionRunMaster_Insert(CurrentProductionRun, ref result3);
-            if (result3.IsError)
+            CoreResponse insertResponse = default;
+            coreClient.ProductionRunMaster_Insert(CurrentProductionRun, ref insertResponse);
+            if (insertResponse.IsError)
             {
-                BigMessageBox.Show("Unable to insert new production run into database: Production Run: " + CurrentProductionRun.ProdRun + " Machine ID: " + App.Configuration.MachineID + "  " + result3.ErrMsg, "Database Error", MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
+                BigMessageBox.Show("Unable to insert new production run into database: Production Run: " + CurrentProductionRun.ProdRun + " Machine ID: " + App.Configuration.MachineID + "  " + insertResponse.ErrMsg, "Database Error", MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
             }
             else
             {
